@@ -3,7 +3,7 @@ using System.Linq;
 using JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer;
 using JaldeMex.Automation.SoMachineBasic.Services.GatewayWindowsService.Framework;
 using JaldeMex.Automation.SoMachineBasic.Services.ServicesCommon.Hosting;
-using Microsoft.Practices.Unity;
+using Unity;
 using JaldeMex.Automation.SoMachineBasic.Communication.SoMachineLauncherService;
 
 namespace JaldeMex.Automation.SoMachineBasic.Services.GatewayWindowsService.Hosting {
