@@ -3,6 +3,7 @@
 
 namespace JaldeMex.Automation.SoMachineBasic.Services.GatewayWindowsService.Tests
 {
+    using System;
     using System.Configuration;
     using System.Net.Sockets;
     using JaldeMex.Automation.SoMachineBasic.Services.GatewayWindowsService.Hosting;
@@ -39,25 +40,33 @@ namespace JaldeMex.Automation.SoMachineBasic.Services.GatewayWindowsService.Test
         [Fact]
         public void WrittenRegistersReadBack()
         {
-            var controller = new GatewayServiceController();
-            controller.StartServices();
-            try
+            Talk(client =>
             {
-                using (var client = new TcpClient("127.0.0.1", Port))
-                {
-                    Assert.Equal(new byte[] { 16, 0, 10, 0, 2 }, Ask(client, 16, 0, 10, 0, 2, 4, 0x12, 0x34, 0x56, 0x78));
-                    Assert.Equal(new byte[] { 6, 0, 12, 0xAB, 0xCD }, Ask(client, 6, 0, 12, 0xAB, 0xCD));
-                    Assert.Equal(new byte[] { 3, 6, 0x12, 0x34, 0x56, 0x78, 0xAB, 0xCD }, Ask(client, 3, 0, 10, 0, 3));
-                }
-            }
-            finally
-            {
-                controller.StopServices();
-            }
+                Assert.Equal(new byte[] { 16, 0, 10, 0, 2 }, Ask(client, 16, 0, 10, 0, 2, 4, 0x12, 0x34, 0x56, 0x78));
+                Assert.Equal(new byte[] { 6, 0, 12, 0xAB, 0xCD }, Ask(client, 6, 0, 12, 0xAB, 0xCD));
+                Assert.Equal(new byte[] { 3, 6, 0x12, 0x34, 0x56, 0x78, 0xAB, 0xCD }, Ask(client, 3, 0, 10, 0, 3));
+            });
         }
 
         [Fact]
         public void InvalidRequestsGetExceptionAnswers()
+        {
+            Talk(client =>
+            {
+                // Unknown function, then reads and writes past the end of the bank.
+                Assert.Equal(new byte[] { 0x87, 1 }, Ask(client, 7));
+                Assert.Equal(new byte[] { 0x83, 2 }, Ask(client, 3, 0x27, 0x0F, 0, 2));
+                Assert.Equal(new byte[] { 0x86, 2 }, Ask(client, 6, 0x27, 0x10, 0, 1));
+                Assert.Equal(new byte[] { 0x90, 2 }, Ask(client, 16, 0x27, 0x0F, 0, 2, 4, 0, 1, 0, 2));
+
+                // Quantities outside Modbus's limits.
+                Assert.Equal(new byte[] { 0x83, 3 }, Ask(client, 3, 0, 0, 0, 126));
+                Assert.Equal(new byte[] { 0x90, 3 }, Ask(client, 16, 0, 0, 0, 1, 4, 0, 1, 0, 2));
+            });
+        }
+
+        // Starts the services as GatewayWindowsService does and talks to the Modbus TCP server.
+        private static void Talk(Action<TcpClient> talk)
         {
             var controller = new GatewayServiceController();
             controller.StartServices();
@@ -65,15 +74,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Services.GatewayWindowsService.Test
             {
                 using (var client = new TcpClient("127.0.0.1", Port))
                 {
-                    // Unknown function, then reads and writes past the end of the bank.
-                    Assert.Equal(new byte[] { 0x87, 1 }, Ask(client, 7));
-                    Assert.Equal(new byte[] { 0x83, 2 }, Ask(client, 3, 0x27, 0x0F, 0, 2));
-                    Assert.Equal(new byte[] { 0x86, 2 }, Ask(client, 6, 0x27, 0x10, 0, 1));
-                    Assert.Equal(new byte[] { 0x90, 2 }, Ask(client, 16, 0x27, 0x0F, 0, 2, 4, 0, 1, 0, 2));
-
-                    // Quantities outside Modbus's limits.
-                    Assert.Equal(new byte[] { 0x83, 3 }, Ask(client, 3, 0, 0, 0, 126));
-                    Assert.Equal(new byte[] { 0x90, 3 }, Ask(client, 16, 0, 0, 0, 1, 4, 0, 1, 0, 2));
+                    talk(client);
                 }
             }
             finally

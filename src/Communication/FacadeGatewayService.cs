@@ -31,7 +31,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
             int port = int.Parse(ConfigurationManager.AppSettings["ModbusTcpPort"]);
             this.listener = new TcpListener(IPAddress.Any, port);
             this.listener.Start();
-            Task accepting = this.AcceptClientsAsync(this.listener);
+            _ = this.AcceptClientsAsync(this.listener);
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
                     this.clients.Add(client);
                 }
 
-                Task serving = this.ServeClientAsync(client);
+                _ = this.ServeClientAsync(client);
             }
         }
 
