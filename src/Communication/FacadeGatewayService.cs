@@ -114,14 +114,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
                     {
                         int address = ReadWord(request, 1);
                         int quantity = ReadWord(request, 3);
-                        if (quantity < 1 || quantity > 125)
+                        byte[] exception = RangeException(function, address, quantity, 125);
+                        if (exception != null)
                         {
-                            return Exception(function, 3);
-                        }
-
-                        if (address + quantity > HoldingRegisterCount)
-                        {
-                            return Exception(function, 2);
+                            return exception;
                         }
 
                         byte[] answer = new byte[2 + (2 * quantity)];
@@ -142,9 +138,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
                 case 6:
                     {
                         int address = ReadWord(request, 1);
-                        if (address >= HoldingRegisterCount)
+                        byte[] exception = RangeException(function, address, 1, 1);
+                        if (exception != null)
                         {
-                            return Exception(function, 2);
+                            return exception;
                         }
 
                         lock (this.holdingRegisters)
@@ -159,14 +156,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
                     {
                         int address = ReadWord(request, 1);
                         int quantity = ReadWord(request, 3);
-                        if (quantity < 1 || quantity > 123 || request[5] != 2 * quantity)
+                        byte[] exception = request[5] != 2 * quantity ? Exception(function, 3) : RangeException(function, address, quantity, 123);
+                        if (exception != null)
                         {
-                            return Exception(function, 3);
-                        }
-
-                        if (address + quantity > HoldingRegisterCount)
-                        {
-                            return Exception(function, 2);
+                            return exception;
                         }
 
                         lock (this.holdingRegisters)
@@ -183,6 +176,18 @@ namespace JaldeMex.Automation.SoMachineBasic.Communication.ModbusTcpServer
                 default:
                     return Exception(function, 1);
             }
+        }
+
+        // Exception 03 for a quantity outside 1 to maxQuantity, 02 for registers past the end of the
+        // bank, null for a valid range.
+        private static byte[] RangeException(byte function, int address, int quantity, int maxQuantity)
+        {
+            if (quantity < 1 || quantity > maxQuantity)
+            {
+                return Exception(function, 3);
+            }
+
+            return address + quantity > HoldingRegisterCount ? Exception(function, 2) : null;
         }
 
         private static byte[] Exception(byte function, byte code)
