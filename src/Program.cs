@@ -69,6 +69,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Services.GatewayWindowsService
                             // prints it.
                             throw;
                         }
+                        finally
+                        {
+                            serviceController.Dispose();
+                        }
                     }
                     else if (args.Contains("-uninstall", StringComparer.InvariantCultureIgnoreCase))
                     {
@@ -102,6 +106,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Services.GatewayWindowsService
                             // stays installed.
                             throw;
                         }
+                        finally
+                        {
+                            serviceController.Dispose();
+                        }
 
                         // Reached only once the service is stopped.
                         WindowsServiceInstaller.RuntimeUnInstall<GatewayServiceController>();
@@ -116,9 +124,10 @@ namespace JaldeMex.Automation.SoMachineBasic.Services.GatewayWindowsService
                 catch (Exception exception)
                 {
                     // Catches failures from all three paths, whatever this message says. Nothing
-                    // is rethrown, so Main returns normally.
+                    // is rethrown; the exit code 1 tells the caller that the run failed.
                     logger.LogError("Exception while installing Gateway Windows Service: {0}", exception.ToString());
                     ConsoleHarness.WriteToConsole(ConsoleColor.Red, "An exception occurred in Main(): {0}", exception);
+                    Environment.ExitCode = 1;
                 }
             }
         }
