@@ -38,7 +38,7 @@ namespace JaldeMex.Automation.SoMachineBasic.Services.GatewayWindowsService
                     logger.LogWarn("******************************************** {0}={1} ", key, ConfigurationManager.AppSettings[key]);
                 }
 
-                logger.LogWarn("******************************************************************************************************************", buildVersion);
+                logger.LogWarn("******************************************************************************************************************");
 
                 try
                 {
